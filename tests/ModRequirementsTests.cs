@@ -31,11 +31,13 @@ namespace KnoxActiv.Tests
             return Path.Combine(library, "steamapps", "workshop", "content", "108600", item, "mods");
         }
 
-        private string ZomboidMods { get { return Path.Combine(dir.Path, "Zomboid", "mods"); } }
+        private string Zomboid { get { return Path.Combine(dir.Path, "Zomboid"); } }
+
+        private string ZomboidMods { get { return Path.Combine(Zomboid, "mods"); } }
 
         private string[] MissingIds()
         {
-            return ModRequirements.Missing(Path.Combine(dir.Path, "game"), null, Path.Combine(dir.Path, "Zomboid")).Select(m => m.Id).ToArray();
+            return ModRequirements.Missing(Path.Combine(dir.Path, "game"), null, Zomboid).Select(m => m.Id).ToArray();
         }
 
         [Fact]
@@ -46,18 +48,17 @@ namespace KnoxActiv.Tests
             string game = Path.Combine(library, "steamapps", "common", "ProjectZomboid");
             Directory.CreateDirectory(game);
             dir.File("Steam/steamapps/libraryfolders.vdf", "\"libraryfolders\"\n{\n\t\"1\"\n\t{\n\t\t\"path\"\t\t\"" + extra + "\"\n\t}\n}\n");
-            string zomboid = Path.Combine(dir.Path, "Zomboid");
             Mod(Workshop(Path.Combine(dir.Path, "Steam"), "3171167894"), "damnlib", "42", Info("damnlib"));
             Mod(Workshop(library, "2642541073"), "M998", "42.21", Info("92amgeneralM998"));
             Mod(Workshop(extra, "2799152995"), "M35", "42.13", Info("78amgeneralM35A2"));
             Mod(ZomboidMods, "Bandits2", "42.0", Info("Bandits2"));
 
-            var missing = ModRequirements.Missing(game, steam, zomboid);
+            var missing = ModRequirements.Missing(game, steam, Zomboid);
             Assert.Equal(new[] { "TheIsland2" }, missing.Select(m => m.Id));
             Assert.Equal("https://steamcommunity.com/sharedfiles/filedetails/?id=3819756786", missing[0].Url);
 
             Mod(Path.Combine(game, "mods"), "TheIsland2", "42.21", Info("TheIsland2"));
-            Assert.Empty(ModRequirements.Missing(game, steam, zomboid));
+            Assert.Empty(ModRequirements.Missing(game, steam, Zomboid));
         }
 
         [Fact]
@@ -104,12 +105,12 @@ namespace KnoxActiv.Tests
             Assert.Equal(new[] { "78amgeneralM35A2", "Bandits2", "TheIsland2" }, MissingIds());
         }
 
-        private string Defaults { get { return Path.Combine(dir.Path, "Zomboid", "mods", "default.txt"); } }
+        private string Defaults { get { return Path.Combine(ZomboidMods, "default.txt"); } }
 
         [Fact]
         public void ActivateCreatesTheModListWhenThereIsNone()
         {
-            Assert.True(ModRequirements.Activate(Path.Combine(dir.Path, "Zomboid")));
+            Assert.True(ModRequirements.Activate(Zomboid));
 
             Assert.Equal("VERSION = 1,\r\n\r\nmods\r\n{\r\n    mod = damnlib,\r\n    mod = 92amgeneralM998,\r\n" +
                 "    mod = 78amgeneralM35A2,\r\n    mod = Bandits2,\r\n    mod = TheIsland2,\r\n}\r\n\r\nmaps\r\n{\r\n}\r\n",
@@ -122,14 +123,14 @@ namespace KnoxActiv.Tests
             string original = "VERSION = 1,\n\nmods\n{\n    mod = damnlib,\n    mod = Bandits2,\n    mod = Autres,}\n\nmaps\n{\n    map = Muldraugh, KY,\n}\n";
             dir.File(Defaults, original);
 
-            Assert.True(ModRequirements.Activate(Path.Combine(dir.Path, "Zomboid")));
+            Assert.True(ModRequirements.Activate(Zomboid));
             string updated = "VERSION = 1,\n\nmods\n{\n    mod = damnlib,\n    mod = Bandits2,\n    mod = Autres,\n    mod = 92amgeneralM998,\n" +
                 "    mod = 78amgeneralM35A2,\n    mod = TheIsland2,\n}\n\nmaps\n{\n    map = Muldraugh, KY,\n}\n";
             Assert.Equal(updated, File.ReadAllText(Defaults));
             string backup = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(Defaults), "default.txt.knox-*.bak"));
             Assert.Equal(original, File.ReadAllText(backup));
 
-            Assert.False(ModRequirements.Activate(Path.Combine(dir.Path, "Zomboid")));
+            Assert.False(ModRequirements.Activate(Zomboid));
             Assert.Equal(updated, File.ReadAllText(Defaults));
             Assert.Equal(2, Directory.GetFiles(Path.GetDirectoryName(Defaults)).Length);
         }
@@ -143,7 +144,7 @@ namespace KnoxActiv.Tests
                 "VERSION = 1,\n\nmaps\n{\n}\n" })
             {
                 dir.File(Defaults, unreadable);
-                Assert.Throws<InvalidOperationException>(() => ModRequirements.Activate(Path.Combine(dir.Path, "Zomboid")));
+                Assert.Throws<InvalidOperationException>(() => ModRequirements.Activate(Zomboid));
                 Assert.Equal(unreadable, File.ReadAllText(Defaults));
                 Assert.Single(Directory.GetFiles(Path.GetDirectoryName(Defaults)));
             }
