@@ -68,7 +68,7 @@ namespace KnoxActiv
         private static string Field(string text, string name)
         {
             var match = Regex.Match(text,
-                @"(?m)^\s*" + Regex.Escape(name) + @"\s*=\s*([^\r\n]*)");
+                @"(?m)^\s*" + Regex.Escape(name) + @"\s*=[ \t]*([^\r\n]*)");
             return match.Success ? match.Groups[1].Value.Trim() : null;
         }
 

@@ -88,7 +88,7 @@ namespace KnoxActiv.Tests
             Mod(ZomboidMods, "M998", "42", Info("92amgeneralM998", "versionMin=42.22\n"));
             Mod(ZomboidMods, "M35", "42", Info("78amgeneralM35A2", "versionMax=42.20.9\n"));
             Mod(ZomboidMods, "Bandits2", "42", Info("Bandits2", "versionMin=42.x\n"));
-            Mod(ZomboidMods, "TheIsland2", "42", Info("TheIsland2", "versionMin=\n"));
+            Mod(ZomboidMods, "TheIsland2", "42", Info("TheIsland2", "versionMin=\nversionMax=42.21\n"));
 
             Assert.Equal(new[] { "92amgeneralM998", "78amgeneralM35A2", "Bandits2" }, MissingIds());
         }
