@@ -321,10 +321,11 @@ namespace KnoxActiv
             if (missingMods.Length > 0) { ValidateInstall(); ShowMissingMods(); return; }
             // Any java.exe already running from the game's own jre64 means the game or its server
             // is up, so a second launch is refused. Each Process handle is disposed in finally,
-            // whether or not it matches.
-            foreach (var java in Process.GetProcessesByName("java"))
+            // whether or not it matches, and a match disposes the remaining ones before returning.
+            var javas = Process.GetProcessesByName("java");
+            foreach (var java in javas)
             {
-                try { if (string.Equals(java.MainModule.FileName, Path.Combine(gameDirectory,"jre64","bin","java.exe"), StringComparison.OrdinalIgnoreCase)) { MessageBox.Show(this, "Project Zomboid ou son serveur utilise déjà le Java du jeu. Fermez-le avant de relancer Knox.", "Knox Activ"); return; } }
+                try { if (string.Equals(java.MainModule.FileName, Path.Combine(gameDirectory,"jre64","bin","java.exe"), StringComparison.OrdinalIgnoreCase)) { foreach (var other in javas) other.Dispose(); MessageBox.Show(this, "Project Zomboid ou son serveur utilise déjà le Java du jeu. Fermez-le avant de relancer Knox.", "Knox Activ"); return; } }
                 catch (System.ComponentModel.Win32Exception) { } catch (InvalidOperationException) { } finally { java.Dispose(); }
             }
             try {
@@ -355,6 +356,8 @@ namespace KnoxActiv
                 // for the same KNOX_GAME_DIR name inside the batch text, so renaming it means
                 // changing both places.
                 info.EnvironmentVariables["KNOX_GAME_DIR"] = gameDirectory;
+                // A previous run's Process handle is released before it is replaced.
+                if (game != null) game.Dispose();
                 game = new Process { StartInfo = info, EnableRaisingEvents = true };
                 game.OutputDataReceived += (s,e) => WriteLog(e.Data);
                 game.ErrorDataReceived += (s,e) => WriteLog(e.Data);
