@@ -45,15 +45,15 @@ namespace KnoxActiv
 
         private static Version ParseVersion(string value)
         {
-            var text = value.Trim().Split('.');
-            if (text.Length < 1 || text.Length > 4)
+            var parts = value.Trim().Split('.');
+            if (parts.Length < 1 || parts.Length > 4)
             {
                 return null;
             }
             var parsed = new int[4];
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < parts.Length; i++)
             {
-                if (!int.TryParse(text[i], out parsed[i]) || parsed[i] < 0)
+                if (!int.TryParse(parts[i], out parsed[i]) || parsed[i] < 0)
                 {
                     return null;
                 }

@@ -184,10 +184,10 @@ namespace KnoxActiv
             // back to the batch file, then to the Steam library.
             if (File.Exists(saved)) { try { gameDirectory = File.ReadAllText(saved).Trim(); } catch (IOException) { } }
             if (!string.IsNullOrWhiteSpace(gameDirectory)) return;
-            string creator = Path.Combine(home,"Lancer-PZ-avec-Knox.bat");
+            string batch = Path.Combine(home,"Lancer-PZ-avec-Knox.bat");
             // KNOX_GAME_DIR in the batch file wins. Otherwise the folder above JAVA_HOME is used,
             // so a JAVA_HOME ending in …\ProjectZomboid\jre64 gives …\ProjectZomboid.
-            if (File.Exists(creator)) { string text = File.ReadAllText(creator); var fixedDir = System.Text.RegularExpressions.Regex.Match(text,"KNOX_GAME_DIR=([^\"\r\n]+)"); if (fixedDir.Success) gameDirectory = fixedDir.Groups[1].Value; else { var java = System.Text.RegularExpressions.Regex.Match(text,"JAVA_HOME=([^\"\r\n]+)"); if (java.Success) gameDirectory = Path.GetDirectoryName(java.Groups[1].Value); } }
+            if (File.Exists(batch)) { string text = File.ReadAllText(batch); var fixedDir = System.Text.RegularExpressions.Regex.Match(text,"KNOX_GAME_DIR=([^\"\r\n]+)"); if (fixedDir.Success) gameDirectory = fixedDir.Groups[1].Value; else { var java = System.Text.RegularExpressions.Regex.Match(text,"JAVA_HOME=([^\"\r\n]+)"); if (java.Success) gameDirectory = Path.GetDirectoryName(java.Groups[1].Value); } }
             if (GameError(gameDirectory) != null)
             {
                 string steam = LocateSteam();
@@ -234,11 +234,11 @@ namespace KnoxActiv
             // agent is set to "" before any early return. ValidateInstall relies on this to show
             // that the add-on was not detected.
             agent = "";
-            string creator = Path.Combine(home, "Lancer-PZ-avec-Knox.bat");
-            if (!File.Exists(creator)) return "Le lanceur Lancer-PZ-avec-Knox.bat est introuvable.";
+            string batch = Path.Combine(home, "Lancer-PZ-avec-Knox.bat");
+            if (!File.Exists(batch)) return "Le lanceur Lancer-PZ-avec-Knox.bat est introuvable.";
             // The add-on jar name is taken from the batch file itself, so it always matches what
             // the batch launches, for example ixreto-knox-native-1.2.jar.
-            var m = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(creator), "ixreto-knox-native-[\\d.]+\\.jar");
+            var m = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(batch), "ixreto-knox-native-[\\d.]+\\.jar");
             if (!m.Success) return "Impossible d’identifier le complément Knox dans le lanceur.";
             agent = m.Value;
             if (!File.Exists(Path.Combine(home, agent))) return "Le complément " + agent + " est introuvable.";

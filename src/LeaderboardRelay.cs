@@ -172,12 +172,12 @@ namespace KnoxActiv
                         Queue(File.ReadAllText(path));
                     }
                 }
-                string bootstrap = Path.Combine(
+                string results = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     "Zomboid", "Lua", "KnoxActiv", "run-results.jsonl");
-                if (File.Exists(bootstrap))
+                if (File.Exists(results))
                 {
-                    foreach (string line in File.ReadLines(bootstrap))
+                    foreach (string line in File.ReadLines(results))
                     {
                         Queue(line);
                     }

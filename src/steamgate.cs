@@ -144,9 +144,9 @@ namespace KnoxActiv
         // as the offset grows negative.
         for (var i = 0; i < 8; i++) { var x=((i*83-seconds*(Walking?43:0))%550+550)%550-30; Line(d,"#3a4b38",2,x,414,x+17,414);} 
         // The figure bobs up by up to 3 units at the extremes of each swing.
-        var scuffle = Math.Abs(step)*3;
+        var bob = Math.Abs(step)*3;
         d.DrawEllipse(B("#50000000"), null, new System.Windows.Point(255,410), 69, 10);
-        d.PushTransform(new TranslateTransform(246,243 - scuffle));
+        d.PushTransform(new TranslateTransform(246,243 - bob));
         if (zombieFrames != null)
         {
             var frame = 0;
