@@ -78,7 +78,7 @@ namespace KnoxActiv
         /// </summary>
         private static bool Compatible(string info)
         {
-            var game = ParseVersion("42.21.0");
+            var game = ParseVersion(SupportedGame.ToString());
             foreach (var bound in new[] { "versionMin", "versionMax" })
             {
                 var text = Field(info, bound);

@@ -220,7 +220,7 @@ namespace KnoxActiv
             // full exe path, while the other two values are folders that need steam.exe appended.
             foreach (var root in roots) foreach (var name in new[] { "SteamExe", "InstallPath", "SteamPath" })
             {
-                string value = Microsoft.Win32.Registry.GetValue(root, name, null) as string;
+                string value = Registry.GetValue(root, name, null) as string;
                 if (string.IsNullOrWhiteSpace(value)) continue;
                 string exe = name == "SteamExe" ? value : Path.Combine(value, "steam.exe");
                 if (File.Exists(exe)) return exe;
@@ -278,11 +278,9 @@ namespace KnoxActiv
             panel.Children.Add(Text("Abonnez-vous aux mods requis", 22, "#edf0e5"));
             var intro = Text("Ces mods sont absents, incomplets ou incompatibles avec Build 42.21. Abonnez-vous sur le Workshop, attendez la fin des téléchargements Steam, puis cliquez sur Revérifier. Le jeu ne sera pas lancé tant qu'ils manquent.", 13, "#b5c5bc");
             intro.Margin = new Thickness(0,12,0,16); panel.Children.Add(intro);
-            foreach (var item in missingMods)
+            foreach (var mod in missingMods)
             {
-                // The item is copied into a local variable so each button's click handler opens
-                // its own mod's link.
-                var mod = item; var button = Button(mod.Name + "   ↗", false); button.Height = 42; button.Margin = new Thickness(0,0,0,7); panel.Children.Add(button);
+                var button = Button(mod.Name + "   ↗", false); button.Height = 42; button.Margin = new Thickness(0,0,0,7); panel.Children.Add(button);
                 button.Click += (s,e) => { try { Process.Start(new ProcessStartInfo(mod.Url) { UseShellExecute = true }); } catch (Exception exception) { MessageBox.Show(dialog, exception.Message, "Workshop"); } };
             }
             var refresh = Button("REVÉRIFIER LES TÉLÉCHARGEMENTS", true); refresh.Margin = new Thickness(0,12,0,0); panel.Children.Add(refresh);

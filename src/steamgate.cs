@@ -112,8 +112,7 @@ namespace KnoxActiv
     }
     protected override void OnRender(DrawingContext d)
     {
-        var t = clock.Elapsed;
-        var seconds = t.TotalSeconds;
+        var seconds = clock.Elapsed.TotalSeconds;
         // Walking gives a full-amplitude stride swing, and idle gives a slow sway a tenth as
         // large.
         var step = Walking ? Math.Sin(seconds * 6.7) : Math.Sin(seconds * 1.7) * .1;
