@@ -101,7 +101,9 @@ namespace KnoxActiv
         /// </summary>
         private static string InstalledId(string mod)
         {
-            var candidates = new List<KeyValuePair<Version, string>>(); foreach (var directory in Children(mod)) {
+            var candidates = new List<KeyValuePair<Version, string>>();
+            foreach (var directory in Children(mod))
+            {
                 var version = ParseVersion(Path.GetFileName(directory));
                 // SupportedGame is reparsed so that both sides have four parts. Version(42,21,0)
                 // has no revision, so it would compare below a folder named "42.21.0", which
@@ -112,7 +114,10 @@ namespace KnoxActiv
             }
             var selected = candidates.OrderByDescending(v => v.Key).FirstOrDefault();
             if (selected.Value == null) return null;
-            string info = File.ReadAllText(Path.Combine(selected.Value, "mod.info")); if (!Compatible(info)) return null; var roots = new[] {
+            string info = File.ReadAllText(Path.Combine(selected.Value, "mod.info"));
+            if (!Compatible(info)) return null;
+            var roots = new[]
+            {
                 Path.Combine(selected.Value, "media"),
                 Path.Combine(mod, "common", "media")
             };

@@ -329,9 +329,8 @@ namespace KnoxActiv
             try {
                 launching = true; play.IsEnabled = false; chooseFolder.IsEnabled = false; scene.Walking = true;
                 play.Content = "LANCEMENT EN COURS…"; status.Text = "●  Préparation de Steam"; detail.Text = "Ouverture de Steam si nécessaire…";
-                // SteamGate gets the Steam checks and the start action as delegates, plus a 1000
-                // ms delay and the number 45, so it can wait for Steam before the mods are checked
-                // again.
+                // SteamGate starts Steam if needed and checks for it up to 45 times, a second
+                // apart, before the mods are checked again.
                 await SteamGate.EnsureAsync(steamRunning, locateSteam, path => Process.Start(new ProcessStartInfo(path, "-silent") { UseShellExecute = true }), () => System.Threading.Tasks.Task.Delay(1000), 45);
                 // Mods are checked again after Steam starts, since Steam may have changed or
                 // removed Workshop content while it was loading. The earlier check ran before
